@@ -79,7 +79,7 @@ namespace EepromConverter
           break;
         }
       }
-      if (znalezionaRamka)
+      if (znalezionaRamka || x == m_img.Width)
       {
         for(y = y1; y < m_img.Height; y++)
         {

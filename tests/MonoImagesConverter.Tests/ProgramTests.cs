@@ -95,8 +95,9 @@ namespace MonoImagesConverter.Tests
     [Fact]
     public void ConvertsFramedImagesIntoTheTemplatesInThePictureFolder()
     {
-      // The taller image's frame starts higher, so it is found first although it stands to the right.
-      string grafika = Grafika(20, 16,
+      // The taller image's frame starts higher, so it is found first although it stands to the right;
+      // it touches the picture's right edge.
+      string grafika = Grafika(19, 16,
         (1, 3, new[] { "#.r.#", ".#.#.", "..#.." }),
         (9, 1, new[] { "########", "#.......", "#.......", "#.......", "#.......", "#.......", "#.......", "#.......", "#.......", "########" }));
 
