@@ -219,6 +219,17 @@ namespace EepromConverter
         Console.WriteLine(exc.ToString());
         m_convertError = true;
       }
+      finally
+      {
+        if (m_streamReader != null)
+        {
+          m_streamReader.Close();
+        }
+        if (m_img != null)
+        {
+          m_img.Dispose();
+        }
+      }
 
       return;
     }

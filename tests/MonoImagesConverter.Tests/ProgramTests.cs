@@ -144,6 +144,8 @@ namespace MonoImagesConverter.Tests
       string[] args = Argumenty(Grafika(6, 6, (1, 1, m_obrazek)), "IMG", "IMG_BEZ_RAMKI");
       Assert.Contains("ArgumentOutOfRangeException", Uruchom(args));
       Assert.Contains("  IMG = 0,", File.ReadAllLines(Path.Combine(m_katalog, "grafika.h")));
+      // The descriptor is closed although the conversion failed.
+      new FileStream(args[3], FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
       args[1] = Path.Combine(m_katalog, "brak.png");
       Assert.Contains("FileNotFoundException", Uruchom(args));
