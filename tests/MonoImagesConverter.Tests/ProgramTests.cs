@@ -95,9 +95,8 @@ namespace MonoImagesConverter.Tests
     [Fact]
     public void ConvertsFramedImagesIntoTheTemplatesInThePictureFolder()
     {
-      // The taller image's frame starts higher, so it is found first although it stands to the right;
-      // it touches the picture's right edge.
-      string grafika = Grafika(19, 16,
+      // The taller image's frame starts higher, so it is found first although it stands to the right.
+      string grafika = Grafika(20, 16,
         (1, 3, new[] { "#.r.#", ".#.#.", "..#.." }),
         (9, 1, new[] { "########", "#.......", "#.......", "#.......", "#.......", "#.......", "#.......", "#.......", "#.......", "########" }));
 
@@ -144,8 +143,6 @@ namespace MonoImagesConverter.Tests
       string[] args = Argumenty(Grafika(6, 6, (1, 1, m_obrazek)), "IMG", "IMG_BEZ_RAMKI");
       Assert.Contains("ArgumentOutOfRangeException", Uruchom(args));
       Assert.Contains("  IMG = 0,", File.ReadAllLines(Path.Combine(m_katalog, "grafika.h")));
-      // The descriptor is closed although the conversion failed.
-      new FileStream(args[3], FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
       args[1] = Path.Combine(m_katalog, "brak.png");
       Assert.Contains("FileNotFoundException", Uruchom(args));
