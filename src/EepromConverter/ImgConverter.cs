@@ -212,7 +212,6 @@ namespace EepromConverter
         }
         m_streamReader = System.IO.File.OpenText(sPlikDeskryptora);
         ConvertToBinaryMap();
-        m_streamReader.Close();
       }
       catch (Exception exc)
       {
